@@ -1,0 +1,6 @@
+namespace GALLANIX.WebServer.Services
+{
+    public interface ICVAuthDbContext
+    {
+    }
+}
