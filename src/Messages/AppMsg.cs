@@ -123,6 +123,39 @@ namespace AppMsg
         public string errorMessage;
     }
 
+    public class SmartFolderPropListResp
+    {
+        public List<SmartFolderProperty> properties;
+    }
+
+    public class SmartFolderEnumValue
+    {
+        public int value;
+        public string name;
+    }
+
+    public class SmartFolderEnumValuesResp
+    {
+        public List<SmartFolderEnumValue> values;
+    }
+
+    public class SmartFoldersResp
+    {
+        public List<SmartFolderEntityInfo> folders;
+    }
+
+    public class SmartFolderAssociation
+    {
+        public int smartFolderId;
+        public int entityId;
+        public EntityType entityType;
+    }
+
+    public class SmartFolderAssociationsResp
+    {
+        public List<SmartFolderAssociation> associations;
+    }
+
     public class SmartFolderPropListReq
     {
         public SmartFolderEntity folder;
