@@ -86,6 +86,7 @@ namespace WebServer.Tests
             Assert.Empty(Members(manual));
             Assert.Equal(new[] { 1, 2 }, Members(automatic));
             Assert.Equal(audits + 2, db.Ids("select id from audit").Count);
+            Assert.Single(db.Ids("select id from audit where audit_xml like '%<newXml>%Backups%</newXml>%'"));
         }
 
         [Fact]
@@ -100,6 +101,7 @@ namespace WebServer.Tests
             Assert.Equal("Fetched", info.folder.smartFolderName);
             Assert.Equal("Restore", info.folderRule.value);
             Assert.Equal(9, info.folderSecurity.associations.Single().userId);
+            Assert.Equal(1, Generic(Folder("Fetch", 5, "<smartFolderId>999</smartFolderId>")).errorCode);
         }
 
         [Fact]
@@ -265,6 +267,8 @@ namespace WebServer.Tests
             Assert.Equal("Name  contains Backup  ", rules[0].rule.ruleStringGenerated);
             Assert.Equal("Enabled is true ", rules[1].rule.ruleStringGenerated);
             Assert.Equal(1, rules[1].rule.ruleIndex);
+            int between = Create(5, "Sized", "CLIENT_GROUP", Leaf(5, "Integer", 17, "2", "5"));
+            Assert.Equal("Number of clients  between 2 and 5  ", Decode<SmartFolderEntityInfo>(db.Context.GetRawXml(between)).folderRule.ruleStringGenerated);
         }
 
         [Fact]

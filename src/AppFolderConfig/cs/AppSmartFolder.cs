@@ -82,7 +82,7 @@ namespace AppFolderConfigN
             StringBuilder RuleString = new StringBuilder();
             AppMsg.SmartFolderFilterLabel filterId = (AppMsg.SmartFolderFilterLabel)rule.filterID;
             string firstValue = rule.value;
-            if (rule.secValue != null)
+            if (rule.value == null)
             {
                 firstValue = rule.secValue;
             }
@@ -326,6 +326,7 @@ namespace AppFolderConfigN
             else
             {
                 errorString.AppendFormat("Failed to fetch folder{0} folderDetails users{1}", info.folder.smartFolderId, userId);
+                retVal = 1;
             }
             //fetch folder security too. 
             info.folderSecurity = appFolderContext.GetSecurityAssociationForEntity(userId, (int)EntityType.ClientLocalSmartFolder, folderId);
@@ -340,7 +341,7 @@ namespace AppFolderConfigN
             auditReq.operationId = (int)operation;
             auditReq.userId = userId;
             auditReq.oldXml = oldXml;
-            auditReq.newXml = "";
+            auditReq.newXml = newXml;
             auditReq.auditXml = new AppMsg.AuditEvMessageContainerListXML();
             auditReq.auditXml.guiParam = new List<AppMsg.AuditEvMessageContainerXML>();
             auditReq.auditXml.guiParam.Add(new AppMsg.AuditEvMessageContainerXML());
@@ -390,20 +391,20 @@ namespace AppFolderConfigN
         {
             _debug.LogFunction(3, "AutomaticSmartFolderThread", 0, "Started");
             Thread.Sleep(120 * 1000);
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     _debug.LogFunction(3, "AutomaticSmartFolderThread", 0, "Automatic update operation Started.");
                     List<int> resultSmartFolder = appFolderContext.AppGetAutomaticFolders();
                     updateFolders(resultSmartFolder);
                     _debug.LogFunction(3, "AutomaticSmartFolderThread", 0, "Automatic update operation Completed.");
-                    Thread.Sleep(30 * 60 * 1000);
                 }
-            }
-            catch (Exception e)
-            {
-                _debug.LogFunction("AutomaticSmartFolderThread", 0, "Automatic SmartFolder Thread failed. Execption {0}, stack trace \n{1}", e.GetType(), e.StackTrace);
+                catch (Exception e)
+                {
+                    _debug.LogFunction("AutomaticSmartFolderThread", 0, "Automatic SmartFolder Thread failed. Execption {0}, stack trace \n{1}", e.GetType(), e.StackTrace);
+                }
+                Thread.Sleep(30 * 60 * 1000);
             }
             _debug.LogFunction(3, "AutomaticSmartFolderThread", 0, "Completed");
         }

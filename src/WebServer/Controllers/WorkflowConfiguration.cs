@@ -28,6 +28,10 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("SmarFolder/{messageType}/UserId/{userId}/LocaleId/{localeId}")]
         public IActionResult PerformFolderOperations(int messageType, int userId, int localeId, [FromBody] string inXml)
         {
+            if (LoggedInUserId != 0 && userId != LoggedInUserId)
+            {
+                return StatusCode(403);
+            }
             AppFolderConfigN.AppManageFolder folder = new AppFolderConfigN.AppManageFolder(AppFolderContext);
             folder.handleFolderOperations(messageType, userId, localeId, inXml);
             return Ok(folder.OutputXml);
