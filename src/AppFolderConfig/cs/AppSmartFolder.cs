@@ -47,11 +47,11 @@ namespace AppFolderConfigN
             int flags = 0;
             if (info.isAutomatic == true)
             {
-                flags |= 0x00000001;
+                flags |= (int)FolderFlagType.AUTOMATIC_FOLDER;
             }
             if (parentfolderId > 0)
             {
-                flags |= 0x00000002;
+                flags |= (int)FolderFlagType.CHILD_FOLDER;
             }
 
             return flags;
