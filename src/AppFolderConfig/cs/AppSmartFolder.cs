@@ -229,7 +229,7 @@ namespace AppFolderConfigN
             }
             if (info.folderSecurity != null && info.folderSecurity.associations != null && this.folderId != 0)
             {
-                err = (int)new EvExternalCppSharp.EntityPropertiespManagedCppSharp(userId, localeId, false).setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessage, true);
+                err = new EvExternalCppSharp.EntityPropertiespManagedCppSharp(userId, localeId, false).setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessage, true);
                 if (err != 0)
                 {
 
@@ -282,7 +282,7 @@ namespace AppFolderConfigN
                 var mac = new EvExternalCppSharp.EntityPropertiespManagedCppSharp(userId, localeId, false);
                 string errorMessageSet = "";
 
-                err = (int)mac.setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessageSet, true);
+                err = mac.setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessageSet, true);
                 if (err != 0)
                 {
                     _debug.Log("Failed to set security {0} on the folder entity with error [{1}] code [{2}]", XMLEncoder.encode(info.folderSecurity.associations), errorMessageSet, err);
@@ -450,7 +450,7 @@ namespace AppFolderConfigN
             int entityId = 0;
             if (data.entity._type_ == EntityType.WORKFLOW)
             {
-                entityId = (int)data.entity.workflowId;
+                entityId = data.entity.workflowId;
             }
             else if (data.entity._type_ == EntityType.CLIENT_GROUP)
             {
@@ -469,7 +469,7 @@ namespace AppFolderConfigN
             int entityId = 0;
             if (data.entity._type_ == EntityType.WORKFLOW)
             {
-                entityId = (int)data.entity.workflowId;
+                entityId = data.entity.workflowId;
             }
             else if (data.entity._type_ == EntityType.CLIENT_GROUP)
             {

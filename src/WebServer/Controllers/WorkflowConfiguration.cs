@@ -22,7 +22,7 @@ namespace GALLANIX.WebServer.Controllers
             WebSessionInfo.GetLoggedInUserInfo(ref idSession, ref _userID, ref _username);
             LoggedInUserId = _userID;
             LoggedInUsername = _username;
-            CurrentLocaleId = (int)WebSessionInfo.LocaleId;
+            CurrentLocaleId = WebSessionInfo.LocaleId;
         }
 
         [HttpPost("SmarFolder/{messageType}/UserId/{userId}/LocaleId/{localeId}")]
