@@ -146,12 +146,10 @@ namespace AppFolderConfigN
                     RuleString.Append(" less than or equal to ").Append(firstValue).Append(" ");
                     break;
                 case AppMsg.SmartFolderFilterLabel.Between:
-                    string secondValue = rule.secValue;
-                    RuleString.Append(" between ").Append(firstValue).Append(" and ").Append(secondValue).Append(" ");
+                    RuleString.Append(" between ").Append(firstValue).Append(" and ").Append(rule.secValue).Append(" ");
                     break;
                 case AppMsg.SmartFolderFilterLabel.NotBetween:
-                    secondValue = rule.secValue;
-                    RuleString.Append(" not in ").Append(firstValue).Append(" and ").Append(secondValue).Append(" ");
+                    RuleString.Append(" not in ").Append(firstValue).Append(" and ").Append(rule.secValue).Append(" ");
                     break;
                 default:
                     break;
@@ -278,11 +276,8 @@ namespace AppFolderConfigN
 
             if (info.folderSecurity != null && this.folderId != 0)
             {
-                int err = 0;
-                var mac = new EvExternalCppSharp.EntityPropertiespManagedCppSharp(userId, localeId, false);
                 string errorMessageSet = "";
-
-                err = mac.setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessageSet, true);
+                int err = new EvExternalCppSharp.EntityPropertiespManagedCppSharp(userId, localeId, false).setSecurityNew(XMLEncoder.encode(info.folderSecurity), false, (long)EntityType.ClientLocalSmartFolder, folderId, ref errorMessageSet, true);
                 if (err != 0)
                 {
                     _debug.Log("Failed to set security {0} on the folder entity with error [{1}] code [{2}]", XMLEncoder.encode(info.folderSecurity.associations), errorMessageSet, err);

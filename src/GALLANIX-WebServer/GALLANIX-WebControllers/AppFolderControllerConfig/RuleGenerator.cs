@@ -64,20 +64,18 @@ namespace AppFolderConfigN
             {
                 SmartFolderProperty propDetails = new SmartFolderProperty();
                 XmlManagedMsg.XMLDecoder.ReadXml(appFolderContext.AppSmartFolderGetPropertyDetails(userId, localeId, (int)this.type, group.propID), propDetails);
-                StringBuilder subsb = new StringBuilder();
 
                 if (propDetails.isComplex)
                 {
                     string comparisonOp = getComparisonOpForMultiValueSQL(group);
-                    subsb.AppendFormat(" ({0}({1}, {2}) = 1) ", propDetails.funcName, hashTable[type], comparisonOp);
+                    sb.AppendFormat(" ({0}({1}, {2}) = 1) ", propDetails.funcName, hashTable[type], comparisonOp);
                 }
                 else
                 {
 
                     string comparisonOp = getComparisonOpForSQL(group);
-                    subsb.AppendFormat(" ({0}({1}) {2}) ", propDetails.funcName, hashTable[type], comparisonOp);
+                    sb.AppendFormat(" ({0}({1}) {2}) ", propDetails.funcName, hashTable[type], comparisonOp);
                 }
-                sb = subsb;
             }
             else
             {
@@ -180,18 +178,8 @@ namespace AppFolderConfigN
                 case SCGFilterLabel.LESS_THAN_OR_EQUALS: sb.AppendFormat(" <= {0} ", toSqlNumber(strValue)); break;
 
 
-                case SCGFilterLabel.BETWEEN_OPERATOR:
-                    {
-                        string secValue = rule.secValue;
-                        sb.AppendFormat(" BETWEEN {0} and {1} ", toSqlNumber(strValue), toSqlNumber(secValue));
-                        break;
-                    }
-                case SCGFilterLabel.NOT_BETWEEN_OPERATOR:
-                    {
-                        string secValue = rule.secValue;
-                        sb.AppendFormat(" NOT BETWEEN {0} and {1} ", toSqlNumber(strValue), toSqlNumber(secValue));
-                        break;
-                    }
+                case SCGFilterLabel.BETWEEN_OPERATOR: sb.AppendFormat(" BETWEEN {0} and {1} ", toSqlNumber(strValue), toSqlNumber(rule.secValue)); break;
+                case SCGFilterLabel.NOT_BETWEEN_OPERATOR: sb.AppendFormat(" NOT BETWEEN {0} and {1} ", toSqlNumber(strValue), toSqlNumber(rule.secValue)); break;
 
                 default: break;
             }
