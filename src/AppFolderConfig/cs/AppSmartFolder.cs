@@ -25,9 +25,9 @@ namespace AppFolderConfigN
         private AppMsg.SmartFolderEntityInfo info;
 
         public AppFolder(T inEntityType, int inUserId, int inLocaleId,
-            AppMsg.SmartFolderEntityInfo inInfo, GALLANIX.WebServer.Services.IAppFolderConfigDbContext appFolder)
+            AppMsg.SmartFolderEntityInfo inInfo, GALLANIX.WebServer.Services.IAppFolderConfigDbContext inAppFolderContext)
         {
-            appFolderContext = appFolder;
+            appFolderContext = inAppFolderContext;
             entityType = inEntityType;
             userId = inUserId;
             localeId = inLocaleId;
@@ -241,21 +241,21 @@ namespace AppFolderConfigN
 
         public bool canUserDeleteOrUpdateFolder(int userId, int folderId)
         {
-            bool retVal = false;
+            bool allowed = false;
             int ownerResult = appFolderContext.Sec_getCreatorForEntity(EntityType.ClientLocalSmartFolder, folderId);
 
             if (userId == ownerResult)
             {
-                retVal = true;
+                allowed = true;
             }
             else
             {
-                using (var sc = new EvExternalCppSharp.EvSecurityCheckManagedCppSharp(localeId))
+                using (var securityCheck = new EvExternalCppSharp.EvSecurityCheckManagedCppSharp(localeId))
                 {
-                    retVal = sc.canManageCommServe(userId, 2);
+                    allowed = securityCheck.canManageCommServe(userId, 2);
                 }
             }
-            return retVal;
+            return allowed;
 
         }
         public int updateFolder()
@@ -360,8 +360,8 @@ namespace AppFolderConfigN
 
         public string getRuleQuery()
         {
-            RuleGenerator rG = new RuleGenerator((EntityType)Convert.ChangeType(entityType, typeof(EntityType)), appFolderContext);
-            return rG.generateRule(userId, localeId, info.folderRule);
+            RuleGenerator ruleGenerator = new RuleGenerator((EntityType)Convert.ChangeType(entityType, typeof(EntityType)), appFolderContext);
+            return ruleGenerator.generateRule(userId, localeId, info.folderRule);
         }
 
     }
@@ -371,9 +371,9 @@ namespace AppFolderConfigN
         private static readonly ManagedLoggerDynamic _debug = Singleton.Logger;
         public string OutputXml { get; protected set; }
         GALLANIX.WebServer.Services.IAppFolderConfigDbContext appFolderContext;
-        public AppManageFolder(GALLANIX.WebServer.Services.IAppFolderConfigDbContext appFolder)
+        public AppManageFolder(GALLANIX.WebServer.Services.IAppFolderConfigDbContext inAppFolderContext)
         {
-            appFolderContext = appFolder;
+            appFolderContext = inAppFolderContext;
         }
 
         public void startAutomaticSmartFolderThread()

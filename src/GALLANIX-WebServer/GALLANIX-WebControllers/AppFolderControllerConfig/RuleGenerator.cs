@@ -12,19 +12,19 @@ namespace AppFolderConfigN
 
     public class RuleGenerator
     {
-        Hashtable hashTable;
+        Hashtable idColumns;
         GALLANIX.WebServer.Services.IAppFolderConfigDbContext appFolderContext;
         private EntityType type;
 
         public RuleGenerator(EntityType inType, GALLANIX.WebServer.Services.IAppFolderConfigDbContext appFolderContext )
         {
             this.appFolderContext = appFolderContext;
-            hashTable = new Hashtable();
-            hashTable[EntityType.APP_CLIENT] = "id";
-            hashTable[EntityType.APPLICATION] = "id";
-            hashTable[EntityType.APP_GROUPS] = "id";
-            hashTable[EntityType.WORKFLOW] = "WorkflowId";
-            hashTable[EntityType.APP_CLIENT_GROUP] = "id";
+            idColumns = new Hashtable();
+            idColumns[EntityType.APP_CLIENT] = "id";
+            idColumns[EntityType.APPLICATION] = "id";
+            idColumns[EntityType.APP_GROUPS] = "id";
+            idColumns[EntityType.WORKFLOW] = "WorkflowId";
+            idColumns[EntityType.APP_CLIENT_GROUP] = "id";
             this.type = inType;
 
         }
@@ -36,17 +36,17 @@ namespace AppFolderConfigN
 
             switch (this.type)
             {
-                case EntityType.APP_CLIENT   :  sb.AppendFormat("select {0}, {1} from app_client with(nolock) where (id != 1) and ( ", hashTable[type], (int)type);
+                case EntityType.APP_CLIENT   :  sb.AppendFormat("select {0}, {1} from app_client with(nolock) where (id != 1) and ( ", idColumns[type], (int)type);
                                                 break;
-                case EntityType.APPLICATION  :  sb.AppendFormat("select {0}, {1} from App_Application with(nolock) where (id != 1) and ( ", hashTable[type], (int)type);
+                case EntityType.APPLICATION  :  sb.AppendFormat("select {0}, {1} from App_Application with(nolock) where (id != 1) and ( ", idColumns[type], (int)type);
                                                 break;
-                case EntityType.APP_GROUPS:     sb.AppendFormat("select {0}, {1} from app_client with(nolock) where (id != 1) and ( ", hashTable[type], (int)type); 
+                case EntityType.APP_GROUPS:     sb.AppendFormat("select {0}, {1} from app_client with(nolock) where (id != 1) and ( ", idColumns[type], (int)type); 
                                                 break;
                 case EntityType.APP_CLIENT_GROUP:
-                    sb.AppendFormat("select {0}, {1} from app_clientgroup with(nolock) where (id > 0) and ( ", hashTable[type], (int)type);
+                    sb.AppendFormat("select {0}, {1} from app_clientgroup with(nolock) where (id > 0) and ( ", idColumns[type], (int)type);
                     break;
                 case EntityType.WORKFLOW:
-                    sb.AppendFormat("select {0}, {1} from WF_Definition with(nolock) where (WorkflowId != 0) and ( ", hashTable[type], (int)type);
+                    sb.AppendFormat("select {0}, {1} from WF_Definition with(nolock) where (WorkflowId != 0) and ( ", idColumns[type], (int)type);
                     break;
             }
 
@@ -68,13 +68,13 @@ namespace AppFolderConfigN
                 if (propDetails.isComplex)
                 {
                     string comparisonOp = getComparisonOpForMultiValueSQL(group);
-                    sb.AppendFormat(" ({0}({1}, {2}) = 1) ", propDetails.funcName, hashTable[type], comparisonOp);
+                    sb.AppendFormat(" ({0}({1}, {2}) = 1) ", propDetails.funcName, idColumns[type], comparisonOp);
                 }
                 else
                 {
 
                     string comparisonOp = getComparisonOpForSQL(group);
-                    sb.AppendFormat(" ({0}({1}) {2}) ", propDetails.funcName, hashTable[type], comparisonOp);
+                    sb.AppendFormat(" ({0}({1}) {2}) ", propDetails.funcName, idColumns[type], comparisonOp);
                 }
             }
             else
@@ -119,7 +119,7 @@ namespace AppFolderConfigN
             return " ";
         }
 
-        public string encodeQuoteInXml(string input_str)
+        public string encodeQuoteInSql(string input_str)
         {
 
             StringBuilder output_str = new StringBuilder();
@@ -149,7 +149,7 @@ namespace AppFolderConfigN
             SCGFilterLabel label = (SCGFilterLabel)rule.filterID;
 
             // any encoding that needs to be done only for string attributes
-            string strValue = encodeQuoteInXml(rule.value);
+            string strValue = encodeQuoteInSql(rule.value);
 
             switch (label)
             {
@@ -194,7 +194,7 @@ namespace AppFolderConfigN
             SCGFilterLabel label = (SCGFilterLabel)rule.filterID;
 
             // any encoding that needs to be done only for string attributes
-            string strValue = encodeQuoteInXml(rule.value);
+            string strValue = encodeQuoteInSql(rule.value);
 
             switch (label)
             {
