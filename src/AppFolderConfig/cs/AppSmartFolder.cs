@@ -401,7 +401,6 @@ namespace AppFolderConfigN
                 }
                 Thread.Sleep(30 * 60 * 1000);
             }
-            _debug.LogFunction(3, "AutomaticSmartFolderThread", 0, "Completed");
         }
 
 
